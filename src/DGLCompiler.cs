@@ -71,6 +71,7 @@ namespace dgl_compiler
             try
             {
                 fsOut = new StreamWriter(LogFileName);
+                fsOut.AutoFlush = true;
             }
             catch (Exception ex)
             {
@@ -1021,13 +1022,12 @@ namespace dgl_compiler
             CompilerResults cr = provider.CompileAssemblyFromFile(cp, CsFile);
 
             string errmsg = "";
-            // Warnings are counted in Errors too, so a compile with only warnings still reports
-            // error 4000.
-            if (cr.Errors.Count > 0)
+            // Only real errors are reported; warnings are left out.
+            if (cr.Errors.HasErrors)
             {
                 foreach (System.CodeDom.Compiler.CompilerError err in cr.Errors)
                 {
-                    errmsg += err.ToString()+"\n";
+                    if (!err.IsWarning) errmsg += err.ToString()+"\n";
                 }
                 WriteError("4000", "C# compiler error '{0}'.",errmsg);
             }

@@ -74,7 +74,7 @@ namespace dgl_compiler
                         else DGLCompiler.AssignLogFile(cmdline.Substring(2));
                         break;
                     case 'o' : // output file name
-                        if ( cmdline.Length<3 ) DGLCompiler.WriteError("1009", "Invalid command line parameter '0' format: no output file name provided.");
+                        if ( cmdline.Length<3 ) DGLCompiler.WriteError("1009", "Invalid command line parameter 'o' format: no output file name provided.");
                         else stdoutFile=cmdline.Substring(2);
                         break;
                     case 'r' : // copy runtime
@@ -131,7 +131,7 @@ namespace dgl_compiler
             }
             catch ( Exception e )
             {
-                DGLCompiler.WriteError("4001", "Unclassified script compiler error: {2}.", e.ToString());
+                DGLCompiler.WriteError("4001", "Unclassified script compiler error: {0}.", e.ToString());
             }
         } // Main
 
