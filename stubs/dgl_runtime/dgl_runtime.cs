@@ -198,7 +198,7 @@ namespace dgl_runtime
             txtRun = OpenTXT(proj.TXTFile);
             xmlRun = OpenXML(proj.XMLFile);
 
-            Step(() => ExecGiven(proj.sqlBefore, false));
+            Step(() => ExecGiven(proj.sqlBefore));
             for (int i = 0; i < rules.Count; i++)
             {
                 ONE_RULE rule = rules[i];
@@ -213,7 +213,7 @@ namespace dgl_runtime
                 CloseFiles(ref sqlRule, ref txtRule, ref xmlRule);
             }
             pos = 100;
-            Step(() => ExecGiven(proj.sqlAfter, false));
+            Step(() => ExecGiven(proj.sqlAfter));
             CloseFiles(ref sqlRun, ref txtRun, ref xmlRun);
             ShowGUI(string.Format("Done: {0} rules run.", rules.Count), pos);
         }
@@ -238,11 +238,11 @@ namespace dgl_runtime
 
         void RunRule(ONE_RULE rule)
         {
-            ExecGiven(rule.sqlBefore, true);
+            ExecGiven(rule.sqlBefore);
             switch (rule.Type)
             {
                 case "clear":
-                    foreach (string t in rule.clTabs) Exec("DELETE FROM " + Table(t), null, true);
+                    foreach (string t in rule.clTabs) Exec("DELETE FROM " + Table(t), null);
                     break;
                 case "table":
                     List<string> cols = new List<string>();
@@ -250,16 +250,16 @@ namespace dgl_runtime
                     {
                         cols.Add((f.name + " " + f.type + (string.IsNullOrEmpty(f.length) ? "" : "(" + f.length + ")")).Trim());
                     }
-                    Exec("CREATE TABLE " + Table(rule.tabName) + " (" + string.Join(", ", cols) + ")", null, true);
+                    Exec("CREATE TABLE " + Table(rule.tabName) + " (" + string.Join(", ", cols) + ")", null);
                     break;
                 case "object":
-                    ExecGiven(rule.OText, true);
+                    ExecGiven(rule.OText);
                     break;
                 case "data":
                     RunData(rule);
                     break;
             }
-            ExecGiven(rule.sqlAfter, true);
+            ExecGiven(rule.sqlAfter);
         }
 
         void RunData(ONE_RULE rule)
@@ -299,7 +299,7 @@ namespace dgl_runtime
                     values.Add(drives ? Convert.ToString(driven) : tmpl.Generate(f.pattern ?? ""));
                 }
                 if (rule.PerTrans > 0 && !proj.NoExec && tx == null) tx = proj.db.con.BeginTransaction();
-                Exec(sql, values, true);
+                Exec(sql, values);
                 if (tx != null && ++inTx == rule.PerTrans)
                 {
                     tx.Commit();
@@ -361,14 +361,15 @@ namespace dgl_runtime
             return values;
         }
 
-        void ExecGiven(string sql, bool ofRule)
+        void ExecGiven(string sql)
         {
-            if (!string.IsNullOrEmpty(sql)) Exec(sql, null, ofRule);
+            if (!string.IsNullOrEmpty(sql)) Exec(sql, null);
         }
 
         // Writes the statement to the SQL files, its values as quoted literals, then runs it with
-        // the values as ODBC parameters unless NoExec is set.
-        void Exec(string sql, List<string> values, bool ofRule)
+        // the values as ODBC parameters unless NoExec is set. The rule's file is open only while a
+        // rule runs, so the project's own statements go to the project's file alone.
+        void Exec(string sql, List<string> values)
         {
             string text = sql;
             if (values != null)
@@ -377,7 +378,7 @@ namespace dgl_runtime
                 text = parts[0];
                 for (int k = 0; k < values.Count; k++) text += "'" + values[k].Replace("'", "''") + "'" + parts[k + 1];
             }
-            foreach (StreamWriter w in new[] { sqlRun, ofRule ? sqlRule : null })
+            foreach (StreamWriter w in new[] { sqlRun, sqlRule })
             {
                 if (w != null) w.Write(text + proj.StmtDelimiter + Environment.NewLine);
             }
