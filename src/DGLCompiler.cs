@@ -317,7 +317,7 @@ namespace dgl_compiler
                                 WriteError("3022", "Incorrect or incomplete variable definition [{0}].", line);
                                 break;
                             }
-                            WriteToScript("   proj.vars.Add(new DGVariable(\"{0}\",\"{1}\",\"{2}\"));", items[1], items[id1], items[id2]);
+                            WriteToScript("   proj.vars.Add(new DGVariable(\"{0}\",\"{1}\",@\"{2}\"));", items[1], items[id1], items[id2]);
                             break;
 
                         case STATE.RULE:
@@ -714,19 +714,19 @@ namespace dgl_compiler
                     WriteToScript ("   proj.db.cinfo.dbType = ConnInfo.DBType.ODBC;");
                     break;
                 case "dsn":
-                    WriteToScript("   proj.db.cinfo.sServer = \"{0}\";", value);
+                    WriteToScript("   proj.db.cinfo.sServer = @\"{0}\";", value);
                     break;
                 case "user":
-                    WriteToScript("   proj.db.cinfo.sUser = \"{0}\";", value);
+                    WriteToScript("   proj.db.cinfo.sUser = @\"{0}\";", value);
                     break;
                 case "owner":
-                    WriteToScript("   proj.db.cinfo.sOwner = \"{0}\";", value);
+                    WriteToScript("   proj.db.cinfo.sOwner = @\"{0}\";", value);
                     break;
                 case "password":
-                    WriteToScript("   proj.db.cinfo.sPassword = \"{0}\";", value);
+                    WriteToScript("   proj.db.cinfo.sPassword = @\"{0}\";", value);
                     break;
                 case "database":
-                    WriteToScript("   proj.db.cinfo.sDatabase = \"{0}\";", value);
+                    WriteToScript("   proj.db.cinfo.sDatabase = @\"{0}\";", value);
                     break;
                 default:
                     WriteError("3013", "Connection property '{0}' is not recognized.", prop);

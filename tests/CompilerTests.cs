@@ -65,9 +65,10 @@ namespace dgl_compiler.Tests
         {
             using (TestFolder t = new TestFolder())
             {
-                t.Compile(Connection + "rule type data\ntable name t\nrowcount records 3\nfields\nfield name a\npattern N\n", "-cout.cs");
+                t.Compile(Connection + "user dom\\user\nrule type data\ntable name t\nrowcount records 3\nfields\nfield name a\npattern N\n", "-cout.cs");
                 string cs = File.ReadAllText(t.PathOf("out.cs"));
-                Assert.Contains("proj.db.cinfo.sServer = \"test\";", cs);
+                Assert.Contains("proj.db.cinfo.sServer = @\"test\";", cs);
+                Assert.Contains("proj.db.cinfo.sUser = @\"dom\\user\";", cs);
                 Assert.Contains("pRule.Records = 3;", cs);
                 Assert.Contains("pRule.flds.Add(pField = new ONE_FIELD(\"a\"));", cs);
                 Assert.Contains("pRule.tabName = \"t\";", cs);
