@@ -92,6 +92,8 @@ namespace dgl_compiler
 
         string curTable;
 
+        bool ruleOpen; // a rule has been started and not yet added to proj.tabs
+
 
         StreamWriter scrOut;
         bool TempCs; // if true, delete CS file
@@ -213,9 +215,8 @@ namespace dgl_compiler
 
                 case "rule":
                     // A new "rule" closes the previous one, so its Type is emitted and it is added
-                    // to proj.tabs. A rule left in FIELDS state is not closed here, and its
-                    // statements run into the next rule.
-                    if (curState == STATE.RULE || curState == STATE.ONE_FIELD)
+                    // to proj.tabs, whatever section came after it.
+                    if (ruleOpen)
                     {
                         CompleteRule();
                     }
@@ -231,6 +232,7 @@ namespace dgl_compiler
                     // type leaves curRule at its old value. Later commands then still write into
                     // this pRule.
                     WriteToScript("\r\n   pRule = new ONE_RULE();");
+                    ruleOpen = true;
 
                     switch (items[2].ToUpper())
                     {
@@ -638,8 +640,7 @@ namespace dgl_compiler
                         case RULE_TYPE.DATA:
                         case RULE_TYPE.FILE:
                             // For data and file rules the table name is kept and emitted only in
-                            // CompleteRule. curTable is never reset, so a later data rule without
-                            // "table" reuses this name.
+                            // CompleteRule, which then clears it for the next rule.
                             curTable = items[2];
                             break;
                     }
@@ -868,6 +869,8 @@ namespace dgl_compiler
                     break;
             }
             WriteToScript("   proj.tabs.Add(pRule);");
+            ruleOpen = false;
+            curTable = null;
         }
 
 
@@ -947,7 +950,7 @@ namespace dgl_compiler
         public void End()
         {
             // Closes the last open rule, which no following "rule" line does for it.
-            if (curState == STATE.RULE || curState == STATE.ONE_FIELD)
+            if (ruleOpen)
             {
                 CompleteRule();
             }

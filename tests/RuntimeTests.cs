@@ -22,7 +22,8 @@ namespace dgl_compiler.Tests
                     + "variables\nname country def NZ type string\n"
                     + "rule type data\ntable name t\nrowcount records 7\nfields\n"
                     + "field name id\npattern N{4}\nfield name name\npattern Aa{3}\\N\n"
-                    + "field name code\npattern $code\nfield name country\npattern $country\n");
+                    + "field name code\npattern $code\nfield name country\npattern $country\n"
+                    + "rule type data\nrowcount records 2\nfields\nfield name id\npattern N\n");
                 Assert.Contains("t: 7 rows written.", output);
                 var rows = t.Sql("SELECT id, name, code, country FROM t");
                 Assert.Equal(7, rows.Count);
@@ -43,7 +44,7 @@ namespace dgl_compiler.Tests
             {
                 t.Sql("CREATE TABLE old (a INTEGER)", "INSERT INTO old VALUES (1)", "INSERT INTO old VALUES (2)");
                 t.CompileAndRun(Connection
-                    + "rule type clear\ntable name old\n"
+                    + "rule type clear\ntable name old\nvariables\nname x type string def 1\n"
                     + "rule type table\nname t2\nfields\nfield name a\ndatatype name INTEGER\nfield name b\ndatatype name VARCHAR length 5\n"
                     + "rule type object\nname v\nobject type 1 text \"CREATE VIEW v AS SELECT a FROM t2\"\n");
                 Assert.Equal("0", t.Sql("SELECT COUNT(*) FROM old")[0][0]);
