@@ -975,8 +975,10 @@ namespace dgl_compiler
             scrOut.Close();
             scrOut = null;
 
-            // copy runtimes to the newly created EXE
-            if (CopyDLL)
+            // copy runtimes to the newly created EXE, unless it is made in the compiler's own
+            // folder, where they already are
+            string runtimeDir = new AssemblyInfo(Assembly.GetEntryAssembly()).DirectoryPath;
+            if (CopyDLL && Path.GetDirectoryName(Path.GetFullPath(OutputFile)) != runtimeDir)
             {
                 try
                 {
@@ -1017,10 +1019,9 @@ namespace dgl_compiler
             cp.GenerateExecutable = true;
             cp.OutputAssembly = OutputFile;
 
-            // The references are given by file name only. The compiler resolves them relative to
-            // the working directory, not next to the output. /platform:x86 forces a 32-bit
-            // process.
-            cp.CompilerOptions = "/r:dgl_runtime.dll /r:GenTmpl.dll /platform:x86";
+            // The references are the runtime DLLs in the compiler's own folder, whatever the
+            // working directory. /platform:x86 forces a 32-bit process.
+            cp.CompilerOptions = string.Format("/r:\"{0}\" /r:\"{1}\" /platform:x86", Path.Combine(runtimeDir, "dgl_runtime.dll"), Path.Combine(runtimeDir, "GenTmpl.dll"));
 
             CompilerResults cr = provider.CompileAssemblyFromFile(cp, CsFile);
 

@@ -105,14 +105,22 @@ namespace dgl_compiler.Tests
             string[] runtime = { "GenTmpl.dll", "dgl_runtime.dll", "libaccess.dll", "common3base.dll", "library.mdb" };
             using (TestFolder copied = new TestFolder())
             using (TestFolder none = new TestFolder())
+            using (TestFolder own = new TestFolder())
             {
                 copied.Compile(Connection, "-r1");
                 none.Compile(Connection, "-r0");
+                // the compiler run in its own folder, where the runtime files already are
+                File.Copy(TestFolder.Compiler, own.PathOf("dgl_compiler.exe"));
                 foreach (string file in runtime)
                 {
                     Assert.True(File.Exists(copied.PathOf(file)), file);
                     Assert.False(File.Exists(none.PathOf(file)), file);
+                    File.Copy(Path.Combine(Path.GetDirectoryName(TestFolder.Compiler), file), own.PathOf(file));
                 }
+                Assert.True(File.Exists(none.PathOf("out.exe")));
+                File.WriteAllText(own.PathOf("s.dgl"), Connection);
+                own.Mono(own.PathOf("dgl_compiler.exe"), "-ss.dgl", "-eout.exe");
+                Assert.True(File.Exists(own.PathOf("out.exe")));
             }
         }
     }
