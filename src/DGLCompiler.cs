@@ -112,9 +112,11 @@ namespace dgl_compiler
             if (CsFile.Length == 0)
             {
                 // GetTempFileName creates an empty ".tmp" file on disk. Only the name is changed
-                // to ".cs", so the ".tmp" file is left behind, and the ".cs" file is removed in
+                // to ".cs", so the ".tmp" file is deleted here, and the ".cs" file is removed in
                 // End() through TempCs.
-                CsFile = Path.GetTempFileName().Replace(".tmp",".cs");
+                string tmpFile = Path.GetTempFileName();
+                CsFile = tmpFile.Replace(".tmp",".cs");
+                File.Delete(tmpFile);
                 TempCs = true;
             }
 
@@ -374,9 +376,8 @@ namespace dgl_compiler
                     int id4 = -1;
                     int id5 = -1;
                     // Looks for the keys code, name and length at positions 1, 3 or 5 in any
-                    // order. The value is the next token. items[1] is read without a count check,
-                    // so a bare "datatype" line throws ArgumentOutOfRangeException.
-                    if (string.Compare(items[1], "code", true) == 0)
+                    // order. The value is the next token; a key without one is skipped.
+                    if (items.Count > 2 && string.Compare(items[1], "code", true) == 0)
                     {
                         id3 = 2;
                     }
@@ -395,7 +396,7 @@ namespace dgl_compiler
                         WriteToScript("   pField.TypeCode = {0};", items[id3]);
                     }
 
-                    if (string.Compare(items[1], "name", true) == 0)
+                    if (items.Count > 2 && string.Compare(items[1], "name", true) == 0)
                     {
                         id4 = 2;
                     }
@@ -412,7 +413,7 @@ namespace dgl_compiler
                         WriteToScript("   pField.type = \"{0}\";", items[id4]);
                     }
 
-                    if (string.Compare(items[1], "length", true) == 0)
+                    if (items.Count > 2 && string.Compare(items[1], "length", true) == 0)
                     {
                         id5 = 2;
                     }
@@ -481,16 +482,17 @@ namespace dgl_compiler
 
                 case "sqlbefore": case "sqlafter":
 
-                    // items[1] is read without a count check, so a line with only "sqlbefore"
-                    // throws. The same keyword writes to the project or to the current rule,
-                    // depending on curState.
+                    // The same keyword writes to the project or to the current rule, depending on
+                    // curState.
                     if (curState == STATE.PROJECT)
                     {
-                        WriteProjectProperty(cmd, items[1]);
+                        if (items.Count < 2) WriteError("3005", "Project property without value '{0}' [{1}].", cmd, line);
+                        else WriteProjectProperty(cmd, items[1]);
                     }
                     else if (curState == STATE.RULE)
                     {
-                        WriteRuleProperty(cmd, items[1]);
+                        if (items.Count < 2) WriteError("3007", "Rule property without value '{0}' [{1}].", cmd, line);
+                        else WriteRuleProperty(cmd, items[1]);
                     }
                     else
                     {
@@ -597,6 +599,10 @@ namespace dgl_compiler
                                     WriteToScript("   pRule.sCountColumn = @\"{0}\";", items[4]);
                                     WriteToScript("   pRule.RecordsFrom = {0};", range1[0]);
                                     WriteToScript("   pRule.RecordsTo = {0};", range1[1]);
+                                    break;
+
+                                default:
+                                    WriteError("3005", "Wrong 'rowcount' command [{0}].", line);
                                     break;
                             }
                         }
@@ -925,7 +931,9 @@ namespace dgl_compiler
                 }
                 else if (ch=='#' && !inquote)
                 {
-                    items.Add("#");
+                    // A '#' at the start makes the line a comment; after a command it starts an
+                    // inline comment, and the rest of the line is dropped.
+                    if (items.Count == 0 && item.Length == 0) items.Add("#");
                     break;
                 }
                 else

@@ -51,12 +51,13 @@ namespace dgl_compiler.Tests
         }
 
         [Fact]
-        public void UnexpectedErrorIsReportedAs4001()
+        public void DatatypeWithoutValueIsSkipped()
         {
             using (TestFolder t = new TestFolder())
             {
                 string output = t.Compile("rule type data\nfields\nfield name f1\ndatatype\n");
-                Assert.Contains("ERR4001: Unclassified script compiler error: System.ArgumentOutOfRangeException", output);
+                Assert.DoesNotContain("ERR", output);
+                Assert.True(File.Exists(t.PathOf("out.exe")));
             }
         }
 
