@@ -985,12 +985,11 @@ namespace dgl_compiler
 
             // copy runtimes to the newly created EXE, unless it is made in the compiler's own
             // folder, where they already are
-            string runtimeDir = new AssemblyInfo(Assembly.GetEntryAssembly()).DirectoryPath;
-            if (CopyDLL && Path.GetDirectoryName(Path.GetFullPath(OutputFile)) != runtimeDir)
+            AssemblyInfo ainfo = new AssemblyInfo(Assembly.GetEntryAssembly());
+            if (CopyDLL && Path.GetDirectoryName(Path.GetFullPath(OutputFile)) != ainfo.DirectoryPath)
             {
                 try
                 {
-                    AssemblyInfo ainfo = new AssemblyInfo(Assembly.GetEntryAssembly());
                     // Path.GetDirectoryName returns an empty string for a bare file name, so the
                     // DLLs then go to the current directory. The first copy that fails skips all
                     // the copies after it.
@@ -1029,7 +1028,7 @@ namespace dgl_compiler
 
             // The references are the runtime DLLs in the compiler's own folder, whatever the
             // working directory. /platform:x86 forces a 32-bit process.
-            cp.CompilerOptions = string.Format("/r:\"{0}\" /r:\"{1}\" /platform:x86", Path.Combine(runtimeDir, "dgl_runtime.dll"), Path.Combine(runtimeDir, "GenTmpl.dll"));
+            cp.CompilerOptions = string.Format("/r:\"{0}\" /r:\"{1}\" /platform:x86", Path.Combine(ainfo.DirectoryPath, "dgl_runtime.dll"), Path.Combine(ainfo.DirectoryPath, "GenTmpl.dll"));
 
             CompilerResults cr = provider.CompileAssemblyFromFile(cp, CsFile);
 
