@@ -297,31 +297,31 @@ namespace dgl_compiler
                             }
                             // Both the "type" and "def" keys may come in either order at positions
                             // 2 and 4. Their values are at the next position, 3 or 5. For example,
-                            // "name v def 5 type int" gives id1=5 and id2=3.
-                            int id1 = -1;
-                            int id2 = -1;
+                            // "name v def 5 type int" gives typePos=5 and defPos=3.
+                            int typePos = -1;
+                            int defPos = -1;
                             if (string.Compare(items[2], "type", true) == 0)
                             {
-                                id1 = 3;
+                                typePos = 3;
                             }
                             else if (string.Compare(items[4], "type", true) == 0)
                             {
-                                id1 = 5;
+                                typePos = 5;
                             }
                             if (string.Compare(items[2], "def", true) == 0)
                             {
-                                id2 = 3;
+                                defPos = 3;
                             }
                             else if (string.Compare(items[4], "def", true) == 0)
                             {
-                                id2 = 5;
+                                defPos = 5;
                             }
-                            if (id1 < 0 || id2 < 0)
+                            if (typePos < 0 || defPos < 0)
                             {
                                 WriteError("3022", "Incorrect or incomplete variable definition [{0}].", line);
                                 break;
                             }
-                            WriteToScript("   proj.vars.Add(new DGVariable(\"{0}\",\"{1}\",@\"{2}\"));", items[1], items[id1], items[id2]);
+                            WriteToScript("   proj.vars.Add(new DGVariable(\"{0}\",\"{1}\",@\"{2}\"));", items[1], items[typePos], items[defPos]);
                             break;
 
                         case STATE.RULE:
@@ -372,62 +372,62 @@ namespace dgl_compiler
                         WrongState(cmd, line);
                         break;
                     }
-                    int id3 = -1;
-                    int id4 = -1;
-                    int id5 = -1;
+                    int codePos = -1;
+                    int namePos = -1;
+                    int lengthPos = -1;
                     // Looks for the keys code, name and length at positions 1, 3 or 5 in any
                     // order. The value is the next token; a key without one is skipped.
                     if (items.Count > 2 && string.Compare(items[1], "code", true) == 0)
                     {
-                        id3 = 2;
+                        codePos = 2;
                     }
                     else if (items.Count > 4 && string.Compare(items[3], "code", true) == 0)
                     {
-                        id3 = 4;
+                        codePos = 4;
                     }
                     else if (items.Count > 6 && string.Compare(items[5], "code", true) == 0)
                     {
-                        id3 = 6;
+                        codePos = 6;
                     }
-                    if (id3 > 0)
+                    if (codePos > 0)
                     {
                         // The code value is emitted without quotes, so it must be a valid C#
                         // expression in the generated file.
-                        WriteToScript("   pField.TypeCode = {0};", items[id3]);
+                        WriteToScript("   pField.TypeCode = {0};", items[codePos]);
                     }
 
                     if (items.Count > 2 && string.Compare(items[1], "name", true) == 0)
                     {
-                        id4 = 2;
+                        namePos = 2;
                     }
                     else if (items.Count > 4 && string.Compare(items[3], "name", true) == 0)
                     {
-                        id4 = 4;
+                        namePos = 4;
                     }
                     else if (items.Count > 6 && string.Compare(items[5], "name", true) == 0)
                     {
-                        id4 = 6;
+                        namePos = 6;
                     }
-                    if (id4 > 0)
+                    if (namePos > 0)
                     {
-                        WriteToScript("   pField.type = \"{0}\";", items[id4]);
+                        WriteToScript("   pField.type = \"{0}\";", items[namePos]);
                     }
 
                     if (items.Count > 2 && string.Compare(items[1], "length", true) == 0)
                     {
-                        id5 = 2;
+                        lengthPos = 2;
                     }
                     else if (items.Count > 4 && string.Compare(items[3], "length", true) == 0)
                     {
-                        id5 = 4;
+                        lengthPos = 4;
                     }
                     else if (items.Count > 6 && string.Compare(items[5], "length", true) == 0)
                     {
-                        id5 = 6;
+                        lengthPos = 6;
                     }
-                    if (id5 > 0)
+                    if (lengthPos > 0)
                     {
-                        WriteToScript("   pField.length = \"{0}\";", items[id5]);
+                        WriteToScript("   pField.length = \"{0}\";", items[lengthPos]);
                     }
                     break;
 
