@@ -543,11 +543,9 @@ namespace dgl_compiler
                                         break;
                                     }
                                     string[] range = items[2].Split(':');
-                                    int v1 = 0;
-                                    int v2 = 0;
                                     // Both ends must parse as int, for example "5:20". The order
                                     // of the bounds and their sign are not checked here.
-                                    if (range.Length != 2 || !int.TryParse(range[0], out v1) || !int.TryParse(range[1], out v2))
+                                    if (range.Length != 2 || !int.TryParse(range[0], out _) || !int.TryParse(range[1], out _))
                                     {
                                         WriteError("3018", "Wrong 'rowcount:random' range '{0}' provided.", items[2]);
                                         break;
@@ -586,10 +584,8 @@ namespace dgl_compiler
                                         WriteError("3017", "Wrong 'rowcount:driven' command [{0}].", line);
                                         break;
                                     }
-                                    string[] range1 = items[6].Split(':');
-                                    int v3 = 0;
-                                    int v4 = 0;
-                                    if (range1.Length != 2 || !int.TryParse(range1[0], out v3) || !int.TryParse(range1[1], out v4))
+                                    string[] drivenRange = items[6].Split(':');
+                                    if (drivenRange.Length != 2 || !int.TryParse(drivenRange[0], out _) || !int.TryParse(drivenRange[1], out _))
                                     {
                                         WriteError("3019", "Wrong 'rowcount:driven' range '{0}' provided.", items[6]);
                                         break;
@@ -597,8 +593,8 @@ namespace dgl_compiler
                                     WriteToScript("   pRule.rc_mode = ONE_RULE.ROW_COUNT_MODE.RCN_DRIVEN;");
                                     WriteToScript("   pRule.sCountTable = @\"{0}\";", items[2]);
                                     WriteToScript("   pRule.sCountColumn = @\"{0}\";", items[4]);
-                                    WriteToScript("   pRule.RecordsFrom = {0};", range1[0]);
-                                    WriteToScript("   pRule.RecordsTo = {0};", range1[1]);
+                                    WriteToScript("   pRule.RecordsFrom = {0};", drivenRange[0]);
+                                    WriteToScript("   pRule.RecordsTo = {0};", drivenRange[1]);
                                     break;
 
                                 default:
