@@ -886,17 +886,17 @@ namespace dgl_compiler
 
         // # DoOneLine()
 
-        public void DoOneLine(string one)
+        public void DoOneLine(string line)
         {
             // Only the ends are trimmed. Inner spaces, tabs and '=' become token separators below,
             // so "dsn = mydb" and "dsn mydb" both give the two items "dsn" and "mydb".
-            one = one.Trim(seps);              // whitespaces removed from both ends
+            line = line.Trim(seps);              // whitespaces removed from both ends
             List<string> items = new List<string>();
             StringBuilder item = new StringBuilder();
             bool seenws = false;
             bool inquote = false;
 
-            foreach(char ch in one)
+            foreach(char ch in line)
             {
                 // A run of separators counts as one break. seenws is cleared only when an ordinary
                 // character is appended, so repeated blanks never add empty items.
@@ -942,7 +942,7 @@ namespace dgl_compiler
             // quote is also added here, so "abc gives the item abc.
             if (item.Length > 0)
                 items.Add(item.ToString());
-            CompileLine(items, one);
+            CompileLine(items, line);
             // CurLine is counted even for blank and comment lines, so "3xxx" errors point to the
             // physical line in the script file.
             CurLine++;
