@@ -183,7 +183,7 @@ namespace dgl_compiler
         }
 
 
-        // # WriteToScriptt
+        // # WriteToScript()
 
         private void WriteToScript(string line, params string[] list)
         {
@@ -198,7 +198,7 @@ namespace dgl_compiler
         }
 
 
-        // CompileLine()
+        // # CompileLine()
 
         private void CompileLine(List<string> items, string line)
         {
@@ -1032,7 +1032,7 @@ namespace dgl_compiler
             // Only real errors are reported; warnings are left out.
             if (cr.Errors.HasErrors)
             {
-                foreach (System.CodeDom.Compiler.CompilerError err in cr.Errors)
+                foreach (CompilerError err in cr.Errors)
                 {
                     if (!err.IsWarning) errmsg += err.ToString()+"\n";
                 }
