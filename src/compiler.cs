@@ -28,11 +28,11 @@ namespace dgl_compiler
             // The leading space matters because the banner puts the edition right after the
             // product name.
             edition = " DEMO";
-            String pn = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyProductAttribute), false)).Product;
-            String ce = ((AssemblyCopyrightAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyCopyrightAttribute), false)).Copyright;
+            String product = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyProductAttribute), false)).Product;
+            String copyright = ((AssemblyCopyrightAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyCopyrightAttribute), false)).Copyright;
             
             // About
-            Console.WriteLine (String.Format ("{2}{4}. {0}.{1}.00, {3}" , v.Major, v.Minor, pn, ce, edition));
+            Console.WriteLine (String.Format ("{2}{4}. {0}.{1}.00, {3}" , v.Major, v.Minor, product, copyright, edition));
 
             // Proccess command line
             foreach ( String cmdline in args )
@@ -108,8 +108,7 @@ namespace dgl_compiler
 
             try
             {
-                DGLCompiler c;
-                c = new DGLCompiler();
+                DGLCompiler c = new DGLCompiler();
                 c.CopyDLL=copyDll;
                 c.CsFile=csFile;
                 c.OutputFile=outputFile;
@@ -119,13 +118,13 @@ namespace dgl_compiler
                 if (c.Start())
                 {
                     // scan source file
-                    System.IO.StreamReader f = new System.IO.StreamReader(sourceFile);
+                    StreamReader f = new StreamReader(sourceFile);
                     while ( !f.EndOfStream ) c.DoOneLine(f.ReadLine());
                     f.Close();
                     c.End();
                 }
             }
-            catch ( System.IO.IOException e )
+            catch ( IOException e )
             {
                 DGLCompiler.WriteError("2001", "Error reading source script file '{0}': {1}.", sourceFile, e.Message);
             }
